@@ -97,6 +97,8 @@ internal class Program
 
             if (process.CloseMainWindow() == false)
                 process.Kill();
+            else
+                process.WaitForExit();
 
             process.WaitForExit(1000);
 
