@@ -9,7 +9,7 @@ internal class Program
 {
     private static readonly string[] ARGS = System.Environment.GetCommandLineArgs();
     private static readonly string ARG_TARGET_FILE = ARGS[1].Trim();
-    private static readonly int ARG_TARGE_PID = System.Convert.ToInt32(ARGS[2].Trim());
+    private static readonly int ARG_TARGET_PID = System.Convert.ToInt32(ARGS[2].Trim());
     private static readonly string ARG_TARGET_VERSION = ARGS[3].Trim();
     private static readonly string CDN_URL = $"{ARGS[4].Trim()}/{ARG_TARGET_FILE}";
     private static readonly string REMOTE_TARGET_EXE_NAME = $"GEM_{ARG_TARGET_FILE}_v{ARG_TARGET_VERSION}.exe";
@@ -39,7 +39,7 @@ internal class Program
                     buf.Add((byte)read);
                 }
 
-                Process? process = TerminateProcess(ARG_TARGE_PID);
+                Process? process = TerminateProcess(ARG_TARGET_PID);
                 if (process != null && process.HasExited == false)
                     return;
 
