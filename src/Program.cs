@@ -7,15 +7,15 @@ using System.Net.Http;
 namespace Updater;
 internal class Program
 {
-    private static readonly string[] ARGS = System.Environment.GetCommandLineArgs();
+    private static readonly string[] ARGS = Environment.GetCommandLineArgs();
     private static readonly string ARG_TARGET_FILE = ARGS[1].Trim();
-    private static readonly int ARG_TARGET_PID = System.Convert.ToInt32(ARGS[2].Trim());
+    private static readonly int ARG_TARGET_PID = Convert.ToInt32(ARGS[2].Trim());
     private static readonly string ARG_TARGET_VERSION = ARGS[3].Trim();
     private static readonly string CDN_URL = $"{ARGS[4].Trim()}/{ARG_TARGET_FILE}";
     private static readonly string REMOTE_TARGET_EXE_NAME = $"GEM_{ARG_TARGET_FILE}_v{ARG_TARGET_VERSION}.exe";
     private static readonly string LOCAL_TARGET_EXE_NAME = $"GEM_{ARG_TARGET_FILE}.exe";
 
-    private static readonly string CURRENT_DIRECTORY = System.IO.Directory.GetCurrentDirectory();
+    private static readonly string CURRENT_DIRECTORY = Directory.GetCurrentDirectory();
 
     //----- [M A I N] ---------------------------------------------------------
     private static void Main(string[] args)
@@ -43,7 +43,7 @@ internal class Program
                 if (process != null && process.HasExited == false)
                     return;
 
-                System.IO.File.WriteAllBytes(Path.Combine(CURRENT_DIRECTORY, LOCAL_TARGET_EXE_NAME), buf.ToArray());
+                File.WriteAllBytes(Path.Combine(CURRENT_DIRECTORY, LOCAL_TARGET_EXE_NAME), buf.ToArray());
                 Process.Start(Path.Combine(CURRENT_DIRECTORY, LOCAL_TARGET_EXE_NAME));
                 
                 // LOG - Success File IO
@@ -52,8 +52,8 @@ internal class Program
 
                 if (Directory.Exists(logDirectoryPath) == false)
                     Directory.CreateDirectory(logDirectoryPath);
-                if (System.IO.File.Exists(logFilePath) == false)
-                    using (System.IO.File.Create(logFilePath)) { }
+                if (File.Exists(logFilePath) == false)
+                    using (File.Create(logFilePath)) { }
 
                 using (StreamWriter w = new StreamWriter(logFilePath, true, System.Text.Encoding.Default))
                 {
@@ -69,8 +69,8 @@ internal class Program
 
             if (Directory.Exists(logDirectoryPath) == false)
                 Directory.CreateDirectory(logDirectoryPath);
-            if (System.IO.File.Exists(logFilePath) == false)
-                using (System.IO.File.Create(logFilePath)) { }
+            if (File.Exists(logFilePath) == false)
+                using (File.Create(logFilePath)) { }
 
             using (StreamWriter w = new StreamWriter(logFilePath, true, System.Text.Encoding.Default))
             {
@@ -104,7 +104,7 @@ internal class Program
 
             return process;
         }
-        catch (System.ArgumentException ex)
+        catch (ArgumentException ex)
         {
             // LOG - Path.Combine
             string logDirectoryPath = Path.Combine(Environment.CurrentDirectory, "Log");
@@ -112,8 +112,8 @@ internal class Program
 
             if (Directory.Exists(logDirectoryPath) == false)
                 Directory.CreateDirectory(logDirectoryPath);
-            if (System.IO.File.Exists(logFilePath) == false)
-                using (System.IO.File.Create(logFilePath)) { }
+            if (File.Exists(logFilePath) == false)
+                using (File.Create(logFilePath)) { }
 
             // LOG - Catch At File IO
             using (StreamWriter w = new StreamWriter(logFilePath, true, System.Text.Encoding.Default))
